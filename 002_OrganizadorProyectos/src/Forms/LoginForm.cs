@@ -46,7 +46,9 @@ internal sealed class LoginForm : Form
 
         _passwordBox.Dock = DockStyle.Fill;
         _passwordBox.PasswordChar = '*';
+#if NET
         _passwordBox.PlaceholderText = "Introduce la clave";
+#endif
 
         _messageLabel.Dock = DockStyle.Fill;
         _messageLabel.ForeColor = Color.Firebrick;
