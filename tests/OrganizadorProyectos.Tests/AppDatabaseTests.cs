@@ -123,6 +123,52 @@ public sealed class AppDatabaseTests
     }
 
     [Fact]
+    public void LookupItems_AddedDeactivatedAndDeleted()
+    {
+        var item = new LookupItem { Category = "Status", Value = "Archivado", SortOrder = 70 };
+
+        item.Id = _database.SaveLookupItem(item);
+        Assert.Equal("Archivado", _database.GetActiveLookupValues("Status").Last());
+
+        item.IsActive = false;
+        _database.SaveLookupItem(item);
+        Assert.DoesNotContain("Archivado", _database.GetActiveLookupValues("Status"));
+        Assert.False(_database.GetLookupItems("Status").Single(stored => stored.Value == "Archivado").IsActive);
+
+        _database.DeleteLookupItem(item.Id);
+        Assert.DoesNotContain(_database.GetLookupItems("Status"), stored => stored.Value == "Archivado");
+    }
+
+    [Fact]
+    public void SaveLookupItem_RefusesAValueThatStandsInItsCategory()
+    {
+        Assert.Throws<SqliteException>(() => _database.SaveLookupItem(new LookupItem { Category = "Status", Value = " Pendiente " }));
+
+        Assert.Single(_database.GetLookupItems("Status"), stored => stored.Value == "Pendiente");
+    }
+
+    [Fact]
+    public void ChangePassword_AcceptsOnlyTheNewPassword_AlsoAfterTheNextStart()
+    {
+        _database.ChangePassword("nueva");
+        _database.Initialize();
+
+        Assert.True(_database.ValidatePassword("nueva"));
+        Assert.False(_database.ValidatePassword("CHANGE_ME_DEFAULT_PASSWORD"));
+    }
+
+    [Fact]
+    public void SetLoginRequired_TurnsTheLoginOffAndOn_AlsoAfterTheNextStart()
+    {
+        _database.SetLoginRequired(false);
+        _database.Initialize();
+        Assert.False(_database.IsLoginRequired());
+
+        _database.SetLoginRequired(true);
+        Assert.True(_database.IsLoginRequired());
+    }
+
+    [Fact]
     public void PasswordService_RefusesBlankOrUnreadableHashes()
     {
         var hash = PasswordService.CreateHash("clave");

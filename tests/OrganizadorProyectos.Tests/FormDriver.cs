@@ -11,19 +11,25 @@ internal static class FormDriver
         return All<T>(parent).First(control => match?.Invoke(control) ?? true);
     }
 
-    public static void Click(Control parent, string text, DialogResult answer = DialogResult.OK)
+    /// <summary>
+    /// Clicks the button with that text and returns how many modal windows it opened.
+    /// </summary>
+    public static int Click(Control parent, string text, DialogResult answer = DialogResult.OK)
     {
-        // A timer ticks inside the message box's own loop and closes it with the given answer.
+        // A timer ticks inside the modal window's own loop and closes it with the given answer.
+        var answered = 0;
         using var timer = new System.Windows.Forms.Timer { Interval = 50 };
         timer.Tick += (_, _) =>
         {
             foreach (var box in Application.OpenForms.Cast<Form>().Where(form => form.Modal).ToList())
             {
                 box.DialogResult = answer;
+                answered++;
             }
         };
         timer.Start();
         Find<Button>(parent, button => button.Text == text).PerformClick();
+        return answered;
     }
 
     private static IEnumerable<T> All<T>(Control parent) where T : Control

@@ -61,4 +61,42 @@ public sealed class FormTests
         Assert.Equal("Cambiado", Assert.Single(_database.GetProjects()).Name);
         Assert.Equal(1, grid.Rows.Count);
     }
+
+    [Fact]
+    public void MainForm_PickListsOfferActiveValuesAndStoredOnes_AndShowListChangesWhenListasCloses()
+    {
+        _database.SaveProject(new ProjectItem { Name = "Viejo", Status = "Archivado" });
+        using var form = new MainForm(_database);
+        form.Show();
+        var status = (DataGridViewComboBoxColumn)FormDriver.Find<DataGridView>(form).Columns[nameof(ProjectItem.Status)];
+        Assert.Contains("Archivado", status.Items.Cast<string>());
+        Assert.Contains("Pausado", status.Items.Cast<string>());
+
+        var paused = _database.GetLookupItems("Status").Single(item => item.Value == "Pausado");
+        paused.IsActive = false;
+        _database.SaveLookupItem(paused);
+        Assert.Equal(1, FormDriver.Click(form, "Listas...", DialogResult.Cancel));
+
+        Assert.DoesNotContain("Pausado", status.Items.Cast<string>());
+        Assert.Contains("Archivado", status.Items.Cast<string>());
+    }
+
+    [Fact]
+    public void LookupForm_ShowsADuplicateValueAsAMessage_AndStaysUsable()
+    {
+        using var form = new LookupForm(_database);
+        form.Show();
+        FormDriver.Find<ComboBox>(form).SelectedIndex = LookupCategories.All.ToList().FindIndex(category => category.Key == "Status");
+        var grid = FormDriver.Find<DataGridView>(form);
+
+        FormDriver.Click(form, "Nuevo");
+        var newRow = grid.Rows[grid.Rows.Count - 1];
+        newRow.Cells[0].Value = "Pendiente";
+        Assert.Equal(1, FormDriver.Click(form, "Guardar"));
+        Assert.Single(_database.GetLookupItems("Status"), item => item.Value == "Pendiente");
+
+        newRow.Cells[0].Value = "Archivado";
+        Assert.Equal(0, FormDriver.Click(form, "Guardar"));
+        Assert.Contains("Archivado", _database.GetActiveLookupValues("Status"));
+    }
 }

@@ -76,7 +76,7 @@ internal sealed class LoginForm : Form
         AcceptButton = okButton;
     }
 
-    private static Button CreateButton(string text, EventHandler handler)
+    internal static Button CreateButton(string text, EventHandler handler)
     {
         var button = new Button
         {

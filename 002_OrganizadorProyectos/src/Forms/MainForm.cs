@@ -25,14 +25,12 @@ internal sealed class MainForm : Form
         StartPosition = FormStartPosition.CenterScreen;
         Size = new Size(1100, 640);
 
-        _grid.Dock = DockStyle.Fill;
-        _grid.AutoGenerateColumns = false;
-        _grid.AllowUserToAddRows = false;
-        _grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
         // One column per ProjectItem field, captioned and made read only by its attributes.
         foreach (PropertyDescriptor property in TypeDescriptor.GetProperties(typeof(ProjectItem)))
         {
-            DataGridViewColumn column = property.PropertyType == typeof(bool) ? new DataGridViewCheckBoxColumn() : new DataGridViewTextBoxColumn();
+            DataGridViewColumn column = property.PropertyType == typeof(bool)
+                ? new DataGridViewCheckBoxColumn()
+                : LookupCategories.All.Any(category => category.Key == property.Name) ? new DataGridViewComboBoxColumn() : new DataGridViewTextBoxColumn();
             column.Name = property.Name;
             column.DataPropertyName = property.Name;
             column.HeaderText = property.DisplayName;
@@ -48,36 +46,50 @@ internal sealed class MainForm : Form
             }
         };
 
-        var buttons = new FlowLayoutPanel
+        var loginCheck = new CheckBox
+        {
+            Text = "Pedir clave al entrar",
+            AutoSize = true,
+            Checked = _database.IsLoginRequired(),
+            Margin = new Padding(8, 9, 0, 0)
+        };
+        loginCheck.CheckedChanged += (_, _) => _database.SetLoginRequired(loginCheck.Checked);
+        LayOut(
+            this,
+            _grid,
+            LoginForm.CreateButton("Nuevo", AddProject),
+            LoginForm.CreateButton("Guardar", SaveProjects),
+            LoginForm.CreateButton("Eliminar", DeleteProjects),
+            LoginForm.CreateButton("Quitar en curso", ResetInProgress),
+            LoginForm.CreateButton("Imagen...", ImportImage),
+            LoginForm.CreateButton("Listas...", EditLookups),
+            LoginForm.CreateButton("Cambiar clave...", ChangePassword),
+            LoginForm.CreateButton("Licencia", ShowLicense),
+            loginCheck);
+    }
+
+    /// <summary>
+    /// The layout that the main and the lists window share: a row of tools above a grid of
+    /// items whose columns the form adds.
+    /// </summary>
+    internal static void LayOut(Form form, DataGridView grid, params Control[] tools)
+    {
+        grid.Dock = DockStyle.Fill;
+        grid.AutoGenerateColumns = false;
+        grid.AllowUserToAddRows = false;
+        grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
+        var toolbar = new FlowLayoutPanel
         {
             Dock = DockStyle.Top,
             Height = 44,
             Padding = new Padding(6),
             WrapContents = false
         };
-        buttons.Controls.Add(CreateButton("Nuevo", AddProject));
-        buttons.Controls.Add(CreateButton("Guardar", SaveProjects));
-        buttons.Controls.Add(CreateButton("Eliminar", DeleteProjects));
-        buttons.Controls.Add(CreateButton("Quitar en curso", ResetInProgress));
-        buttons.Controls.Add(CreateButton("Imagen...", ImportImage));
-        buttons.Controls.Add(CreateButton("Licencia", ShowLicense));
+        toolbar.Controls.AddRange(tools);
 
-        // The grid fills what the top-docked buttons leave, so it is added first.
-        Controls.Add(_grid);
-        Controls.Add(buttons);
-    }
-
-    private static Button CreateButton(string text, EventHandler handler)
-    {
-        var button = new Button
-        {
-            Text = text,
-            AutoSize = true,
-            Height = 30,
-            Margin = new Padding(0, 0, 6, 0)
-        };
-        button.Click += handler;
-        return button;
+        // The grid fills what the top-docked tools leave, so it is added first.
+        form.Controls.Add(grid);
+        form.Controls.Add(toolbar);
     }
 
     /// <summary>
@@ -87,12 +99,35 @@ internal sealed class MainForm : Form
     {
         _changed.Clear();
         _projects = new BindingList<ProjectItem>(_database.GetProjects().ToList());
+        RefreshPickLists();
         _grid.DataSource = _projects;
+    }
+
+    /// <summary>
+    /// Each pick-list column offers the active values of its list, and still the values that
+    /// projects hold and the list no longer does.
+    /// </summary>
+    private void RefreshPickLists()
+    {
+        foreach (var category in LookupCategories.All)
+        {
+            var property = TypeDescriptor.GetProperties(typeof(ProjectItem))[category.Key];
+            var column = (DataGridViewComboBoxColumn)_grid.Columns[category.Key];
+            column.Items.Clear();
+            column.Items.AddRange(
+            [
+                .. new[] { string.Empty }
+                    .Concat(_database.GetActiveLookupValues(category.Key))
+                    .Concat(_projects.Select(project => (string)property.GetValue(project)))
+                    .Distinct()
+            ]);
+        }
     }
 
     private void AddProject(object? sender, EventArgs e)
     {
         _projects.Add(new ProjectItem());
+        RefreshPickLists();
     }
 
     private void SaveProjects(object? sender, EventArgs e)
@@ -146,6 +181,52 @@ internal sealed class MainForm : Form
         project.ImagePath = _database.ImportProjectImage(dialog.FileName);
         _changed.Add(project);
         _grid.Refresh();
+    }
+
+    private void EditLookups(object? sender, EventArgs e)
+    {
+        using (var lookupForm = new LookupForm(_database))
+        {
+            lookupForm.ShowDialog(this);
+        }
+
+        RefreshPickLists();
+        _grid.Refresh();
+    }
+
+    private void ChangePassword(object? sender, EventArgs e)
+    {
+        var password = AskNewPassword();
+        if (password.Length == 0)
+        {
+            return;
+        }
+
+        _database.ChangePassword(password);
+        MessageBox.Show(this, "Clave cambiada.", "Cambiar clave", MessageBoxButtons.OK, MessageBoxIcon.Information);
+    }
+
+    /// <summary>
+    /// A small masked prompt; Cancel gives an empty answer.
+    /// </summary>
+    private string AskNewPassword()
+    {
+        using var prompt = new Form
+        {
+            Text = "Cambiar clave",
+            FormBorderStyle = FormBorderStyle.FixedDialog,
+            StartPosition = FormStartPosition.CenterParent,
+            MaximizeBox = false,
+            MinimizeBox = false,
+            ClientSize = new Size(340, 120)
+        };
+        var passwordBox = new TextBox { PasswordChar = '*', Location = new Point(14, 38), Width = 312 };
+        var okButton = new Button { Text = "Aceptar", DialogResult = DialogResult.OK, Location = new Point(164, 80) };
+        var cancelButton = new Button { Text = "Cancelar", DialogResult = DialogResult.Cancel, Location = new Point(250, 80) };
+        prompt.Controls.AddRange([new Label { Text = "Nueva clave:", Location = new Point(14, 14), AutoSize = true }, passwordBox, okButton, cancelButton]);
+        prompt.AcceptButton = okButton;
+        prompt.CancelButton = cancelButton;
+        return prompt.ShowDialog(this) == DialogResult.OK ? passwordBox.Text : string.Empty;
     }
 
     private void ShowLicense(object? sender, EventArgs e)
