@@ -22,7 +22,12 @@ public sealed class LicenseClient
     public LicenseClient(LicenseClientOptions options)
     {
         _options = options;
-        InstallationCode = Group(Hex(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(options.ProductCode + "|" + Environment.MachineName))).Substring(0, 16), 4);
+        using (var sha256 = SHA256.Create())
+        {
+            // The same computer and product give the same code on every run.
+            InstallationCode = Group(Hex(sha256.ComputeHash(Encoding.UTF8.GetBytes(options.ProductCode + "|" + Environment.MachineName))).Substring(0, 16), 4);
+        }
+
         _http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
         _http.DefaultRequestHeaders.UserAgent.ParseAdd(options.UserAgentProductName + "/" + ClientVersion);
     }
