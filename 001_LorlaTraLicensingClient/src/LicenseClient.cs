@@ -106,8 +106,8 @@ public sealed class LicenseClient
 
     public async Task<WebLicenseDecision> CheckWebAccessAsync(CancellationToken cancellationToken = default)
     {
-        var state = ReadState();
-        if (state is null || FindProblem(state) is not null)
+        var state = ReadLicensedState();
+        if (state is null)
         {
             // No request is sent without a valid local licence; the product decides alone.
             return new WebLicenseDecision(
@@ -142,11 +142,8 @@ public sealed class LicenseClient
 
     public async Task<string> ReleaseCurrentSeatAsync(CancellationToken cancellationToken = default)
     {
-        var state = ReadState();
-        if (state is null || FindProblem(state) is not null)
-        {
-            throw new InvalidOperationException("No hay una licencia activa de " + _options.ProductName + " en este equipo.");
-        }
+        var state = ReadLicensedState()
+            ?? throw new InvalidOperationException("No hay una licencia activa de " + _options.ProductName + " en este equipo.");
 
         var request = new WebLicenseReleaseRequest(_options.ProductCode, state.TaxId, InstallationCode, state.ActivationCode, ClientVersion);
         var response = await PostAsync<WebLicenseReleaseRequest, WebLicenseReleaseResponse>("release", request, cancellationToken).ConfigureAwait(false);
@@ -255,6 +252,15 @@ public sealed class LicenseClient
         {
             return null;
         }
+    }
+
+    /// <summary>
+    /// The stored state when it holds a valid licence for this product and computer, else null.
+    /// </summary>
+    private LocalLicenseState? ReadLicensedState()
+    {
+        var state = ReadState();
+        return state is not null && FindProblem(state) is null ? state : null;
     }
 
     private void WriteState(LocalLicenseState state)
