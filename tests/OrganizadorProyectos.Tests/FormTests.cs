@@ -33,6 +33,21 @@ public sealed class FormTests
     }
 
     [Fact]
+    public void LoginForm_RestablecerOriginalNeedsTheCurrentPassword()
+    {
+        _database.ChangePassword("nueva");
+        using var form = new LoginForm(_database);
+        form.Show();
+
+        Assert.Equal(0, FormDriver.Click(form, "Restablecer original", DialogResult.Yes));
+        Assert.True(_database.ValidatePassword("nueva"));
+
+        FormDriver.Find<TextBox>(form).Text = "nueva";
+        Assert.Equal(1, FormDriver.Click(form, "Restablecer original", DialogResult.Yes));
+        Assert.True(_database.ValidatePassword("CHANGE_ME_DEFAULT_PASSWORD"));
+    }
+
+    [Fact]
     public void MainForm_GuardarStoresNewAndChangedRowsOnly_AndEliminarDeletesTheSelectedOnes()
     {
         _database.SaveProject(new ProjectItem { Name = "Sin cambios" });

@@ -107,6 +107,15 @@ internal sealed class LoginForm : Form
 
     private void ResetPassword(object? sender, EventArgs e)
     {
+        // Only someone who knows the current password may put the default back.
+        if (!_database.ValidatePassword(_passwordBox.Text))
+        {
+            _messageLabel.ForeColor = Color.Firebrick;
+            _messageLabel.Text = "Escribe la clave actual para restablecerla.";
+            _passwordBox.Focus();
+            return;
+        }
+
         var answer = MessageBox.Show(
             this,
             "La clave volvera a: <DEFAULT_PASSWORD>",
