@@ -10,7 +10,6 @@ namespace OrganizadorProyectos.Forms;
 /// </summary>
 internal sealed class LookupForm : Form
 {
-    private const int SqliteConstraintError = 19;
     private readonly AppDatabase _database;
     private readonly ComboBox _categoryBox = new();
     private readonly DataGridView _grid = new();
@@ -81,7 +80,7 @@ internal sealed class LookupForm : Form
             {
                 item.Id = _database.SaveLookupItem(item);
             }
-            catch (SqliteException ex) when (ex.SqliteErrorCode == SqliteConstraintError)
+            catch (SqliteException ex) when (ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT)
             {
                 // UNIQUE(Category, Value): the rows stay as typed, to be mended and saved again.
                 MessageBox.Show(this, "El valor \"" + item.Value + "\" ya esta en la lista " + Category.Caption + ".", "Listas", MessageBoxButtons.OK, MessageBoxIcon.Warning);

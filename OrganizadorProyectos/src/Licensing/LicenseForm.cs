@@ -486,6 +486,6 @@ internal sealed class LicenseForm : Form
         button.BackColor = primary ? AccentColor : SurfaceColor;
         button.ForeColor = primary ? Color.White : TextColor;
         button.FlatAppearance.BorderColor = primary ? AccentColor : BorderColor;
-        button.FlatAppearance.MouseOverBackColor = primary ? Color.FromArgb(18, 102, 91) : Color.FromArgb(245, 247, 250);
+        button.FlatAppearance.MouseOverBackColor = primary ? Color.FromArgb(18, 102, 91) : BackgroundColor;
     }
 }
